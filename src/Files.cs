@@ -1,0 +1,17 @@
+using System;
+
+namespace DrasaZa
+{
+	/*! Files */
+	public class Files
+	{
+		public Files()
+		{
+		}
+		
+		public static System.Array ChildrenAtPath(string path)
+		{
+			return null;
+		}
+	}
+}
