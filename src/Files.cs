@@ -11,7 +11,7 @@ namespace DrasaZa
 		
 		public static System.Array ChildrenAtPath(string path)
 		{
-			return null;
+			return System.IO.Directory.GetFileSystemEntries(path);
 		}
 	}
 }

@@ -10,14 +10,14 @@ namespace DrasaZa
 
 
 /// <summary>
-/// Static string helpers; every method except the path one dereferences baseString or theString, so
-/// a null argument throws.
+/// Static string helpers; every method dereferences baseString or theString, or hands them to Path,
+/// so a null argument throws.
 /// </summary>
 public class Strings
 {
 
     public static string StringByAppendingPathComponent(string baseString, string appendString)
-    { return null; }
+    { return System.IO.Path.Combine(baseString, appendString); }
 
 	public static string StringByPrependingString(
                       string    baseString,
