@@ -540,9 +540,9 @@ public class BPlist
                     timeBytes2[numSize - i - 1] = timeBytes[i];
                 }
                 double dtime = BitConverter.ToDouble(timeBytes2, 0);
-                // The value is seconds counted from the plist reference date, converted by a
-                // helper in Others.
-                value = Others.DateTimeForUnixEpochDate(dtime);
+                // The value is seconds counted from the plist reference date, 2001-01-01 UTC,
+                // converted by a helper in Others.
+                value = Others.DateTimeForJan0101Epoch(dtime);
             }
             else return false;
             return true;
