@@ -139,9 +139,9 @@ namespace DrasaZa
 			// A match at index 0 is returned without the quote or escape checks.
 			while (last > 0)
 			{
-				//If we are not looking for a ", and we find a " before our current last position, we're not going to count it because
+				//If we are not looking for a quote, and we find a " before our current last position, we're not going to count it because
 				//it means we're located somewhere within a string
-				if (aChar != '"')
+				if (aChar != '"' && aChar != '\'')
 				{
 					int dqPosition = FirstUnescaped(aString, '"');
 					if ((dqPosition != -1) && (last > dqPosition))
@@ -150,7 +150,7 @@ namespace DrasaZa
 						break;
 					}
 				}
-				if (aChar != '\'')
+				if (aChar != '\'' && aChar != '"')
 				{
 					int sqPosition = FirstUnescaped(aString, '\'');
 					if ((sqPosition != -1) && (last > sqPosition))
