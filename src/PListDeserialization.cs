@@ -383,8 +383,8 @@ namespace DrasaZa
 			DateTime dateTime;
 			if (reader.Value != null)
 			{
-				// The text is parsed with the current culture and adjusted to UTC.
-				dateTime = DateTime.Parse(reader.Value, null, DateTimeStyles.AdjustToUniversal);
+				// The text is parsed with the invariant culture and adjusted to UTC.
+				dateTime = DateTime.Parse(reader.Value, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal);
 			}
 			else
 			{

@@ -1,5 +1,6 @@
 using System;
 using System.Text;
+using System.Globalization;
 using System.Collections;
 using System.Collections.Generic;
 
@@ -153,7 +154,7 @@ namespace DrasaZa
 			}
 			// Fractional seconds are dropped. For example, 12:30:45.900 UTC is written as
 			// 12:30:45Z.
-			string dateString = dateTime.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'");
+			string dateString = dateTime.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
 			return _FormatStringWithLevel("<date>{0}</date>", dateString, indentLevel);
 		}
 		
@@ -214,7 +215,7 @@ namespace DrasaZa
 		private static string _SerializeReal(double theDouble, int indentLevel)
 		{
 			// The "r" format round-trips, so parsing the text back gives the same double.
-			return _FormatStringWithLevel("<real>{0}</real>", theDouble.ToString("r"), indentLevel);
+			return _FormatStringWithLevel("<real>{0}</real>", theDouble.ToString("r", CultureInfo.InvariantCulture), indentLevel);
 		}
 		
 		private static string _SerializeBool(bool theBool, int indentLevel)

@@ -1,14 +1,27 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using Xunit;
 
 namespace DrasaZa
 {
-	public class PListTests
+	public class PListTests : IDisposable
 	{
 		static DateTime sWhen = new DateTime(2026, 1, 2, 3, 4, 5, DateTimeKind.Utc);
+		CultureInfo mCulture = CultureInfo.CurrentCulture;
+
+		// Every plist is written and read under a culture with a comma for decimals and another calendar.
+		public PListTests()
+		{
+			CultureInfo.CurrentCulture = new CultureInfo("ps-AF");
+		}
+
+		public void Dispose()
+		{
+			CultureInfo.CurrentCulture = mCulture;
+		}
 
 		[Fact]
 		public void SerializesFormattedAndCompact()
@@ -33,7 +46,7 @@ namespace DrasaZa
 		{
 			string xml = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<plist version=\"1.0\">\n<dict>\n\t<key>name</key>\n\t<string>Bob</string>\n"
 				+ "\t<key>count</key><integer>3</integer><key>ratio</key><real>1.5</real><key>on</key><true/>\n"
-				+ "\t<key>when</key><date>2026-01-02T03:04:05Z</date><key>data</key><data>AQID</data>\n"
+				+ "\t<key>when</key><date>2026-01-02T03:04:05Z</date><key>day</key><date>2026-01-02</date><key>data</key><data>AQID</data>\n"
 				+ "\t<key>list</key><array><string>a</string></array>\n</dict>\n</plist>\n";
 			Dictionary<string, object> dict = (Dictionary<string, object>)PListDeserialization.DeserializeXML(xml);
 			Assert.Equal("Bob", dict["name"]);
@@ -41,6 +54,7 @@ namespace DrasaZa
 			Assert.Equal(1.5, dict["ratio"]);
 			Assert.Equal(true, dict["on"]);
 			Assert.Equal(sWhen, dict["when"]);
+			Assert.Equal(sWhen.Date, dict["day"]);
 			Assert.Equal(new byte[] { 1, 2, 3 }, (byte[])dict["data"]);
 			Assert.Equal(new object[] { "a" }, (object[])dict["list"]);
 
@@ -79,6 +93,7 @@ namespace DrasaZa
 				Assert.Equal(new List<object> { true, 42L }, (List<object>)dict["list"]);
 			}
 			File.Delete(path);
+
 		}
 
 		[Fact]
