@@ -335,11 +335,11 @@ public class BPlist
                         break;
                     case 4:
                         refVal = BitConverter.ToInt32(refBytes, 0);
-                        refVal = Swap32((int)refVal);
+                        refVal = (uint)Swap32((int)refVal);
                         break;
                     case 2:
                         refVal = BitConverter.ToInt16(refBytes, 0);
-                        refVal = Swap16((short)refVal);
+                        refVal = (ushort)Swap16((short)refVal);
                         break;
                     case 1:
                         refVal = refBytes[0];
@@ -393,11 +393,11 @@ public class BPlist
                         break;
                     case 4:
                         refValue = BitConverter.ToInt32(refBytes, 0);
-                        refValue = Swap32((int)refValue);
+                        refValue = (uint)Swap32((int)refValue);
                         break;
                     case 2:
                         refValue = BitConverter.ToInt16(refBytes, 0);
-                        refValue = Swap16((short)refValue);
+                        refValue = (ushort)Swap16((short)refValue);
                         break;
                     case 1:
                         refValue = refBytes[0];
@@ -497,10 +497,9 @@ public class BPlist
                 int numSize = 2;
                 byte[] numBytes = new byte[numSize];
                 if (fs.Read(numBytes, 0, numSize) != numSize) return false;
-                // The 2- and 4-byte forms are read as signed, so 0xFFFF comes back as -1, not
-                // 65535.
+                // The 2- and 4-byte forms are unsigned, so 0xFFFF comes back as 65535, not -1.
                 value = BitConverter.ToInt16(numBytes, 0);
-                value = (long)Swap16((short)value);
+                value = (long)(ushort)Swap16((short)value);
             }
             else if (num == 2)
             {
@@ -508,7 +507,7 @@ public class BPlist
                 byte[] numBytes = new byte[numSize];
                 if (fs.Read(numBytes, 0, numSize) != numSize) return false;
                 value = BitConverter.ToInt32(numBytes, 0);
-                value = (long)Swap32((int)value);
+                value = (long)(uint)Swap32((int)value);
             }
             else if (num == 3)
             {

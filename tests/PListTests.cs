@@ -94,6 +94,19 @@ namespace DrasaZa
 			}
 			File.Delete(path);
 
+			// Two-byte references and integers past 32767 are unsigned: an array refers to the last of
+			// 32770 objects, the integer 32768.
+			byte[][] objects = new byte[32770][];
+			objects[0] = new byte[] { 0xA1, 0x80, 0x01 };
+			for (int i = 1; i < objects.Length - 1; i++)
+			{
+				objects[i] = new byte[] { 0x08 };
+			}
+			objects[objects.Length - 1] = new byte[] { 0x11, 0x80, 0x00 };
+			byte[] wide = _BPlist(objects);
+			// The trailer's reference size becomes two bytes.
+			wide[wide.Length - 25] = 2;
+			Assert.Equal(new List<object> { 32768L }, (List<object>)new BPlist(wide).RootObject());
 		}
 
 		[Fact]
