@@ -65,8 +65,8 @@ public class BPlist
             if( !File.Exists( path ) )
                 throw new FileNotFoundException();
 
-            FileStream fs = File.Open( path, FileMode.Open, FileAccess.Read );
-            _InitWithStream( fs );
+            using( FileStream fs = File.Open( path, FileMode.Open, FileAccess.Read ) )
+                _InitWithStream( fs );
         }
 
         public BPlist( byte[] plistBytes )

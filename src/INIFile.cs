@@ -28,9 +28,10 @@ namespace DrasaZa
 			}
 			// Parsing again on the same instance throws, because the unnamed section is added with
 			// Add.
-			bool ret = ParseINIFile(sr);
-			sr.Close();
-			return ret;
+			using (sr)
+			{
+				return ParseINIFile(sr);
+			}
 		}
 		
 		// Data found before any section header is stored under the NoSectionSectionName

@@ -64,7 +64,7 @@ public class Strings
 
         v = theString.LastIndexOf(delimiter);
 		if(v != -1) 
-			return(theString.Substring(v + 1));
+			return(theString.Substring(v + delimiter.Length));
 
 		// With no delimiter present, the whole string is the last component.
 		return(theString);
