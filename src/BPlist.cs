@@ -18,8 +18,8 @@ namespace DrasaZa
 public class BPlist
 {
 
-        #region BPlistMaker
-        enum BPlistMakerType
+        #region BPlistMarker
+        enum BPlistMarkerType
         {	Null,	// 0  0000
             False = 0x8,	// 8  1000
             True = 0x9,	// 9  1001
@@ -82,7 +82,7 @@ public class BPlist
         private void _InitWithStream( Stream stream)
         {
             ReadMagicWord( stream );
-            ReadTailer( stream );
+            ReadTrailer( stream );
             if( !ReadObjectTable( stream ) )
             {
                 stream.Close();
@@ -119,7 +119,7 @@ public class BPlist
             }
         }
 
-        private void ReadTailer( Stream fs )
+        private void ReadTrailer( Stream fs )
         {
             // The last 32 bytes hold the trailer: byte 6 offset size, byte 7 reference size, then
             // three big-endian 64-bit fields for object count, top object and offset table
@@ -219,9 +219,9 @@ public class BPlist
                 case BPlistObjectType.BoolOrFill:
                     // Only 0x09 and 0x08 are accepted in this group; a null or fill byte stops the
                     // read.
-                    if((o & 0x0F) == 0x9)
+                    if((o & 0x0F) == (int)BPlistMarkerType.True)
                         objectTable.Add(true);
-                    else if((o & 0x0F) == 0x8)
+                    else if((o & 0x0F) == (int)BPlistMarkerType.False)
                         objectTable.Add(false);
                     else
                         return false;
@@ -308,7 +308,7 @@ public class BPlist
             {
                 int b = fs.ReadByte();
 
-                Object theNum = (object)0;
+                Object theNum = 0;
                 if (!ReadInt(fs, b, ref theNum)) return false;
                 num = (long)theNum;
             }
@@ -372,7 +372,7 @@ public class BPlist
             if (num == 15)
             {
                 int b = fs.ReadByte();
-                Object theNum = (object)0;
+                Object theNum = 0;
                 if (!ReadInt(fs, b, ref theNum)) return false;
                 num = (long)theNum;
 
@@ -418,7 +418,7 @@ public class BPlist
             if (num == 0xF)
             {
                 int b = fs.ReadByte();
-                Object theNum = (object)0;
+                Object theNum = 0;
                 if (!ReadInt(fs, b, ref theNum)) return false;
                 num = (long)theNum;
             }
@@ -446,7 +446,7 @@ public class BPlist
             if (num == 0xF)
             {
                 int b = fs.ReadByte();
-                Object theNum = (object)0;
+                Object theNum = 0;
                 if (!ReadInt(fs, b, ref theNum)) return false;
                 num = (long)theNum;
             }
@@ -464,7 +464,7 @@ public class BPlist
             if (num == 0xF)
             {
                 int b = fs.ReadByte();
-                Object theNum = (object)0;
+                Object theNum = 0;
                 if (!ReadInt(fs, b, ref theNum)) return false;
                 num = (long)theNum;
             }
@@ -531,8 +531,7 @@ public class BPlist
                 byte[] timeBytes2 = new byte[numSize];
                 if (fs.Read(timeBytes, 0, numSize) != numSize) return false;
                 // swap and save
-                int i;
-                for (i = 0; i < numSize; i++)
+                for (int i = 0; i < numSize; i++)
                 {
                     // Reversing all eight bytes turns the big-endian double into host order before
                     // BitConverter reads it.
