@@ -238,7 +238,7 @@ namespace DrasaZa
 				case "real":
 					if (emptyElement)
 					{
-						currentObject = (double)0.0;
+						currentObject = 0.0;
 						break;
 					}
 					currentObject = reader.ReadContentAsDouble();

@@ -87,7 +87,7 @@ namespace DrasaZa
 			{
 				textString += _SerializeUShort((ushort)objectToSerialize,indentLevel);
 			}
-			else if (objectToSerialize is uint || objectToSerialize is uint)
+			else if (objectToSerialize is uint)
 			{
 				textString += _SerializeUInt((uint)objectToSerialize,indentLevel);
 			}
@@ -104,7 +104,7 @@ namespace DrasaZa
 			else if (objectToSerialize is IDictionary && objectToSerialize is ICollection)
 			{
 				// The IDictionary overload is chosen because of the cast. Keys must be strings.
-				textString += __SerializeDictionary((IDictionary)objectToSerialize,indentLevel);
+				textString += _SerializeDictionary((IDictionary)objectToSerialize,indentLevel);
 			}
 			else if (objectToSerialize is ICollection)
 			{
@@ -115,10 +115,7 @@ namespace DrasaZa
 			}
 			else if (objectToSerialize != null)
 			{
-				string format = "PListSerialization: Could not serialize object of type: {0}";
-				object[] args = new object[1];
-				args[0] = objectToSerialize.GetType().ToString();
-				SMLogging.Log(format, args);
+				SMLogging.Log("PListSerialization: Could not serialize object of type: {0}", objectToSerialize.GetType().ToString());
 			}
 			else
 			{
@@ -231,7 +228,7 @@ namespace DrasaZa
 			return _FormatStringWithLevel("<string>{0}</string>", _EntityReferencedString(theString), indentLevel);
 		}
 		
-		private static string __SerializeDictionary(IDictionary iDictionary, int indentLevel)
+		private static string _SerializeDictionary(IDictionary iDictionary, int indentLevel)
 		{
 			int subLevel = indentLevel == (-1) ? (-1) : indentLevel + 1;
 			string dictString = _FormatStringWithLevel("<dict>", null, indentLevel);
@@ -256,7 +253,7 @@ namespace DrasaZa
 			return dictString;
 		}
 		
-		private static string __SerializeDictionary(Dictionary<string, object> dict, int indentLevel)
+		private static string _SerializeDictionary(Dictionary<string, object> dict, int indentLevel)
 		{
 			int subLevel = indentLevel == (-1) ? (-1) : indentLevel + 1;
 			string dictString = _FormatStringWithLevel("<dict>",null,indentLevel);

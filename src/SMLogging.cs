@@ -109,7 +109,7 @@ namespace DrasaZa
 		{
 			// A message is written only when its level is at or below the current one. For
 			// example, at Verbose, Log and LogV write but LogE does not.
-			if ((int)level > (int)CurrentLogLevel())
+			if (level > CurrentLogLevel())
 			{
 				return;
 			}
