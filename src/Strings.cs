@@ -37,11 +37,7 @@ public class Strings
                       string    prependString,
                       int   nTimes)
 	{
-		string    prependString2;
-
-		prependString2 = _StringMultiplier(prependString, nTimes);
-
-		return(StringByPrependingString(baseString, prependString2));
+		return(StringByPrependingString(baseString, _StringMultiplier(prependString, nTimes)));
 	}   
 
 	public static string StringByAppendingString(
@@ -49,11 +45,7 @@ public class Strings
                       string    appendString,
                       int   nTimes)
 	{
-		string    appendString2;
-
-		appendString2 = _StringMultiplier(appendString, nTimes);
-
-		return(StringByAppendingString(baseString, appendString2));
+		return(StringByAppendingString(baseString, _StringMultiplier(appendString, nTimes)));
 	}   
 
 	public static string LastComponentWithDelimiter(
